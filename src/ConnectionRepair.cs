@@ -16,7 +16,7 @@ namespace RsaStartupFix {
         private static string restartStorageRoot = null;
         private static Action<Form> restartApplication = delegate(Form ignored) { Application.Restart(); };
         private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
-        private const string ProbeAddress = "8.8.8.8";
+        private static readonly string ProbeAddress = System.Configuration.ConfigurationManager.AppSettings["ProbeAddress"] ?? "8.8.8.8";
         private const int ProbeTimeoutMs = 3000;
         private struct NetworkObservation {
             public bool Known;
