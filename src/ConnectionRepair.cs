@@ -39,7 +39,7 @@ namespace RsaStartupFix {
             public long RestartAtUtcTicks;
             public int RestartNetworkGeneration;
             public int RestartConfigurationGeneration;
-            public string RestartBudgetPath;
+            public string RestartMarkerPath;
             public bool RecoveryStartup;
             public long RecoveryDeadlineUtcTicks;
             public volatile bool HasShop;
@@ -123,7 +123,7 @@ namespace RsaStartupFix {
             state.Registered = true;
             // Only a confirmed registration deletes the marker. After that, a later server loss
             // restarts immediately instead of waiting out a recovery session.
-            ResetRestartBudget(state);
+            ClearRestartMarker(state);
             Log("Server acknowledged shop registration (status 200).");
             Signal(state);
             return true;
@@ -348,7 +348,7 @@ namespace RsaStartupFix {
                 Log("Recovery worker stopped; no further checks or reconnects.");
             }
         }
-        private static string BudgetPath(Form form) {
+        private static string MarkerPath(Form form) {
             // The marker is keyed by executable path and shop code, so each shop and install keeps
             // its own restart marker.
             string key = Application.ExecutablePath.ToUpperInvariant() + "|" + ((Control)Field(form, "TextBox_ShopCode")).Text.Trim();
@@ -359,11 +359,11 @@ namespace RsaStartupFix {
             return System.IO.Path.Combine(restartStorageRoot ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ToolPrintRsa", "ServerRestart"), hash + ".pending");
         }
         private static void InitializeRestartSession(Form form, State state) {
-            string path = BudgetPath(form);
+            string path = MarkerPath(form);
             // The session is set up only once per path. This keeps the deadline from moving every
             // loop, which would prevent it from ever expiring.
-            if (state.RestartBudgetPath == path) return;
-            state.RestartBudgetPath = path;
+            if (state.RestartMarkerPath == path) return;
+            state.RestartMarkerPath = path;
             // An existing marker means this process was started by a recovery restart, so the
             // 30-second session applies.
             state.RecoveryStartup = System.IO.File.Exists(path);
@@ -371,7 +371,7 @@ namespace RsaStartupFix {
         }
         private static bool MarkRestart(State state) {
             try {
-                string path = state.RestartBudgetPath;
+                string path = state.RestartMarkerPath;
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                 string temp = path + ".tmp";
                 System.IO.File.WriteAllText(temp, "pending");
@@ -384,10 +384,10 @@ namespace RsaStartupFix {
                 return false;
             }
         }
-        private static void ResetRestartBudget(State state) {
+        private static void ClearRestartMarker(State state) {
             state.RecoveryStartup = false;
             try {
-                if (state.RestartBudgetPath != null && System.IO.File.Exists(state.RestartBudgetPath)) System.IO.File.Delete(state.RestartBudgetPath);
+                if (state.RestartMarkerPath != null && System.IO.File.Exists(state.RestartMarkerPath)) System.IO.File.Delete(state.RestartMarkerPath);
             } catch (Exception ex) {
                 Log("Cannot clear recovery marker: " + ex.GetBaseException().Message);
             }
