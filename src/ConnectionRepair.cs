@@ -90,7 +90,7 @@ namespace RsaStartupFix {
                 form.Disposed += delegate { Stop(state); };
                 state.Worker = Task.Run(delegate { return RunAsync(form, state); });
                 state.Monitor = Task.Run(delegate { return MonitorAsync(state); });
-                Log("Recovery v33: independent network monitor; immediate restart on server loss, then 30-second recovery sessions without attempt limit.");
+                Log("Recovery: independent network monitor; immediate restart on server loss, then 30-second recovery sessions without attempt limit.");
             }
         }
         private static void Stop(State state) { lock (state.Guard) { state.Closing = true; if (!state.Cancellation.IsCancellationRequested) state.Cancellation.Cancel(); } }

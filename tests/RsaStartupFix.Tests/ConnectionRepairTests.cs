@@ -82,7 +82,7 @@ namespace RsaStartupFix {
             MainForm form = Open("");
             Until(form, "lbl_Status", "Chưa nhập mã shop");
             Until(form, "lbl_Network", "Mạng: Có kết nối");
-            Assert.Contains("Recovery v33", File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "Logs"), "startup-*.log")[0]));
+            Assert.Contains("Recovery: independent network monitor", File.ReadAllText(Directory.GetFiles(Path.Combine(temp, "Logs"), "startup-*.log")[0]));
         }
 
         [Fact]
