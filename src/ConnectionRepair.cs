@@ -57,7 +57,7 @@ namespace RsaStartupFix {
         /// The state is kept per form and weakly keyed, so it goes away with the form. The first
         /// call creates it.
         /// </summary>
-        private static State Get(Form form) { return States.GetValue(form, new ConditionalWeakTable<Form, State>.CreateValueCallback(delegate(Form ignored) { return new State(); })); }
+        private static State Get(Form form) { return States.GetValue(form, delegate(Form ignored) { return new State(); }); }
         private static NetworkObservation ObserveNetwork(State state) {
             lock (state.Guard) {
                 return new NetworkObservation { Known = state.NetworkKnown, Online = state.NetworkOnline, Generation = state.NetworkGeneration };
@@ -85,8 +85,7 @@ namespace RsaStartupFix {
                 // Initialize runs at most once per form. It is also ignored after closing, since
                 // Closing never resets.
                 if (state.Worker != null || state.Closing) return;
-                FormClosedEventHandler stop = delegate { Stop(state); };
-                form.FormClosed += stop;
+                form.FormClosed += delegate { Stop(state); };
                 form.Disposed += delegate { Stop(state); };
                 state.Worker = Task.Run(delegate { return RunAsync(form, state); });
                 state.Monitor = Task.Run(delegate { return MonitorAsync(state); });
@@ -137,8 +136,7 @@ namespace RsaStartupFix {
             if (form.IsDisposed || form.Disposing) throw new OperationCanceledException(token);
             if (!form.InvokeRequired) return action();
             TaskCompletionSource<T> completion = new TaskCompletionSource<T>();
-            Action cancel = delegate { completion.TrySetCanceled(); };
-            using (token.Register(cancel)) {
+            using (token.Register(delegate { completion.TrySetCanceled(); })) {
                 // BeginInvoke throws InvalidOperationException when the handle is gone. That is
                 // treated as cancellation too.
                 try { form.BeginInvoke((Action)delegate { if (token.IsCancellationRequested || form.IsDisposed || form.Disposing) completion.TrySetCanceled(); else { try { completion.TrySetResult(action()); } catch (Exception ex) { completion.TrySetException(ex); } } }); }
@@ -208,7 +206,7 @@ namespace RsaStartupFix {
             }, token).ConfigureAwait(false);
             Log("New socket created; shop registration and print handlers reattached.");
             EnsureNetwork(state, generation, configuration, token);
-            Task connect = (Task)socket.GetType().GetMethod("ConnectAsync", System.Type.EmptyTypes).Invoke(socket, null);
+            Task connect = (Task)socket.GetType().GetMethod("ConnectAsync", Type.EmptyTypes).Invoke(socket, null);
             ObserveFault(connect);
             DateTime connectDeadline = DateTime.UtcNow.AddMilliseconds(connectionTimeoutMs);
             // The loop polls every 50 ms instead of awaiting connect alone, so network changes and
